@@ -7,6 +7,7 @@ namespace CitadelQueryProxy
 	using System.Net;
 	using System.Text.RegularExpressions;
 	using System.Web;
+	using JavaScriptConvert = Newtonsoft.Json.JsonConvert;
 
 	public class CitadelQueryProxy
 	{
@@ -217,14 +218,13 @@ namespace CitadelQueryProxy
 		{
 			// Accepts only whole-second times with a numeric offset such as
 			// "2020-01-02T03:04:05+01:00", the shape serializeTime writes. The sign group is glued
-			// to the hours so "-05" parses as -5 hours. The offset minutes are not negated, so an
-			// offset like -03:30 would come out as -2:30.
+			// to the hours and to the minutes, so "-03:30" parses as -3 hours and -30 minutes.
 			Regex regex = new Regex(@"(\d{4})-(\d{2})-(\d{2})T(\d{2}):(\d{2}):(\d{2})([\+-])(\d{1,2}):(\d{2})");
             Match m = regex.Match(rfcStr);
 
 			return new DateTimeOffset(int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value), int.Parse(m.Groups[3].Value), 
 				int.Parse(m.Groups[4].Value), int.Parse(m.Groups[5].Value), int.Parse(m.Groups[6].Value),
-				new TimeSpan(int.Parse(m.Groups[7].Value + m.Groups[8].Value), int.Parse(m.Groups[9].Value), 0));
+				new TimeSpan(int.Parse(m.Groups[7].Value + m.Groups[8].Value), int.Parse(m.Groups[7].Value + m.Groups[9].Value), 0));
 		}
 
 		public string DatabasePath
