@@ -71,6 +71,7 @@ namespace CitadelServer
 				throw new QueryException(400, "Unsupported OUTPUT_FORMAT: " + format + "; only JSON is written");
 			DateTimeOffset start = query["start"] == null ? DateTimeOffset.MinValue : parseTime(query["start"]);
 			DateTimeOffset end = query["end"] == null ? DateTimeOffset.MaxValue : parseTime(query["end"]);
+			Func<string, bool> inRange = time => parseTime(time) >= start && parseTime(time) <= end;
 			int maxItems = query["maxItems"] == null ? 1000 : (int)UInt32.Parse(query["maxItems"]);
 			bool decimate = query["decimate"] == null || bool.Parse(query["decimate"]);
 			string dbpath = query["dbpath"];
@@ -89,7 +90,7 @@ namespace CitadelServer
 			{
 				string url = @"\\" + string.Join(@"\", seg.Skip(1));
 				return m_data.alarms.Where(a => ((string)a["alarmUrl"] + @"\").StartsWith(url + @"\", StringComparison.Ordinal)
-					&& parseTime((string)a["setTime"]) >= start && parseTime((string)a["setTime"]) <= end).Take(maxItems);
+					&& inRange((string)a["setTime"])).Take(maxItems);
 			}
 			if (seg.Length == 3 || (seg.Length == 4 && (seg[0] == "info" || seg[0] == "trace")))
 			{
@@ -97,11 +98,11 @@ namespace CitadelServer
 				TraceData trace = traces.FirstOrDefault(t => t.computer == name[0] && t.process == name[1] && t.variable == name[2]);
 				if (trace == null)
 					throw new QueryException(404, @"Trace \\" + string.Join(@"\", name) + " not found");
-				if (seg[0] == "info")
-					return new { firstTimestamp = trace.samples.First().timestamp, lastTimestamp = trace.samples.Last().timestamp };
-				var samples = trace.samples.Where(s => parseTime(s.timestamp) >= start && parseTime(s.timestamp) <= end).ToList();
+				var samples = trace.samples.Where(s => inRange(s.timestamp)).ToList();
 				if (seg.Length == 3)
 					return new { rawtrace = samples.Take(maxItems) };
+				if (seg[0] == "info")
+					return new { firstTimestamp = trace.samples.First().timestamp, lastTimestamp = trace.samples.Last().timestamp };
 				return resample(samples, decimate ? Math.Min(samples.Count, maxItems) : samples.Count);
 			}
 			throw new QueryException(404, "No such path: " + request.Url.AbsolutePath);
