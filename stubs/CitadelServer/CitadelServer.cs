@@ -30,7 +30,7 @@ namespace CitadelServer
 			var server = new CitadelServer(int.Parse(args[0]),
 				args.Length > 1 ? args[1] : Path.Combine(AppContext.BaseDirectory, "citadel.json"));
 			server.Start();
-			Console.WriteLine("Listening on http://localhost:" + args[0] + "/nicitadel/");
+			Console.WriteLine("Listening on " + string.Join(" ", server.m_listener.Prefixes));
 			Thread.Sleep(Timeout.Infinite);
 		}
 
@@ -98,11 +98,11 @@ namespace CitadelServer
 				TraceData trace = traces.FirstOrDefault(t => t.computer == name[0] && t.process == name[1] && t.variable == name[2]);
 				if (trace == null)
 					throw new QueryException(404, @"Trace \\" + string.Join(@"\", name) + " not found");
+				if (seg.Length == 4 && seg[0] == "info")
+					return new { firstTimestamp = trace.samples.First().timestamp, lastTimestamp = trace.samples.Last().timestamp };
 				var samples = trace.samples.Where(s => inRange(s.timestamp)).ToList();
 				if (seg.Length == 3)
 					return new { rawtrace = samples.Take(maxItems) };
-				if (seg[0] == "info")
-					return new { firstTimestamp = trace.samples.First().timestamp, lastTimestamp = trace.samples.Last().timestamp };
 				return resample(samples, decimate ? Math.Min(samples.Count, maxItems) : samples.Count);
 			}
 			throw new QueryException(404, "No such path: " + request.Url.AbsolutePath);
