@@ -3,6 +3,7 @@ namespace CitadelQueryProxy
 	using Newtonsoft.Json;
 	using System;
 	using System.Collections.Generic;
+	using System.Globalization;
 	using System.IO;
 	using System.Net;
 	using System.Text.RegularExpressions;
@@ -79,7 +80,8 @@ namespace CitadelQueryProxy
 				// rethrown unchanged.
 				if (ex.Response != null)
 				{
-					throw new Exception(new StreamReader((ex.Response as HttpWebResponse).GetResponseStream()).ReadToEnd(), ex);
+					using (ex.Response)
+						throw new Exception(new StreamReader((ex.Response as HttpWebResponse).GetResponseStream()).ReadToEnd(), ex);
 				}
 				else
 					throw;
@@ -125,9 +127,7 @@ namespace CitadelQueryProxy
 
 		public TraceInfo GetTraceInfo(string computer, string process, string variable, Parameters parameter)
 		{
-			// Path segments here are not URL-encoded, unlike the machine name in GetDataBaseList,
-			// so names containing '/', '?' or spaces change the path.
-			m_url = BaseUrl + @"info/" + computer + @"/" + process + @"/" + variable;
+			m_url = BaseUrl + @"info/" + HttpUtility.UrlEncode(computer) + @"/" + HttpUtility.UrlEncode(process) + @"/" + HttpUtility.UrlEncode(variable);
 
 			m_url += prepareParams(parameter);
 
@@ -138,7 +138,7 @@ namespace CitadelQueryProxy
 
 		public Trace GetTrace(string computer, string process, string variable, Parameters parameter)
 		{
-			m_url = BaseUrl + @"trace/" + computer + @"/" + process + @"/" + variable;
+			m_url = BaseUrl + @"trace/" + HttpUtility.UrlEncode(computer) + @"/" + HttpUtility.UrlEncode(process) + @"/" + HttpUtility.UrlEncode(variable);
 
 			m_url += prepareParams(parameter);
 
@@ -155,7 +155,7 @@ namespace CitadelQueryProxy
 
 			// The raw endpoint sits directly under the base path with no action segment, unlike
 			// info/ and trace/.
-			m_url = BaseUrl + computer + @"/" + process + @"/" + variable;
+			m_url = BaseUrl + HttpUtility.UrlEncode(computer) + @"/" + HttpUtility.UrlEncode(process) + @"/" + HttpUtility.UrlEncode(variable);
 
 			m_url += prepareParams(parameter);
 
@@ -166,15 +166,15 @@ namespace CitadelQueryProxy
 
 		public AlarmInfo[] GetAlarms(string computer, string process, string variable, Parameters parameter)
 		{
-			m_url = BaseUrl + @"alarms/" + computer;
+			m_url = BaseUrl + @"alarms/" + HttpUtility.UrlEncode(computer);
 
 			// A variable only counts when a process is also given, so the URL never holds an empty
 			// segment.
 			if (process != "")
 			{
-				m_url += @"/" + process;
+				m_url += @"/" + HttpUtility.UrlEncode(process);
 				if (variable != "")
-					m_url += @"/" + variable;
+					m_url += @"/" + HttpUtility.UrlEncode(variable);
 			}
 
 			m_url += prepareParams(parameter);
@@ -211,7 +211,7 @@ namespace CitadelQueryProxy
 		private string serializeTime(DateTimeOffset time)
 		{
 			// The "zzz" specifier writes the offset as +hh:mm, which deserializeTime reads back.
-			return time.ToString(@"yyyy-MM-ddTHH:mm:sszzz");
+			return time.ToString(@"yyyy-MM-ddTHH:mm:sszzz", CultureInfo.InvariantCulture);
 		}
 
 		private DateTimeOffset deserializeTime(string rfcStr)

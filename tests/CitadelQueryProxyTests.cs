@@ -1,6 +1,7 @@
 namespace CitadelQueryProxy.Tests
 {
 	using System;
+	using System.Globalization;
 	using System.IO;
 	using System.Net;
 	using System.Net.Sockets;
@@ -51,6 +52,7 @@ namespace CitadelQueryProxy.Tests
 			Assert.True(empty.Decimate);
 			Assert.Equal("", empty.DatabasePath);
 
+			CultureInfo.CurrentCulture = new CultureInfo("th-TH");
 			var first = new DateTimeOffset(2026, 1, 2, 3, 4, 5, TimeSpan.FromHours(1));
 			var last = new DateTimeOffset(2026, 1, 2, 3, 4, 5, new TimeSpan(-3, -30, 0));
 			var parameters = new Parameters { FirstTimestamp = first, LastTimestamp = last };
@@ -86,6 +88,8 @@ namespace CitadelQueryProxy.Tests
 			TraceInfo info = m_proxy.GetTraceInfo("PLANT2", "Press", "Force", new Parameters());
 			Assert.Equal("2026-01-01T01:00:00+01:00", info.firstTimestamp);
 			Assert.Equal("2026-01-01T01:01:00+01:00", info.lastTimestamp);
+			var ex = Assert.Throws<Exception>(() => m_proxy.GetTraceInfo("PLANT1", "Oven #2", "Flow m3/h", new Parameters()));
+			Assert.Equal(@"Trace \\PLANT1\Oven #2\Flow m3/h not found", ex.Message);
 		}
 
 		[Fact]
