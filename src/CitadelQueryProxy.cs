@@ -8,7 +8,6 @@ namespace CitadelQueryProxy
 	using System.Net;
 	using System.Text.RegularExpressions;
 	using System.Web;
-	using JavaScriptConvert = Newtonsoft.Json.JsonConvert;
 
 	public class CitadelQueryProxy
 	{
@@ -100,7 +99,7 @@ namespace CitadelQueryProxy
 			// readable even if parsing throws.
 			m_rawdata = RequestData(m_url);
 
-			return JavaScriptConvert.DeserializeObject<string[]>(m_rawdata);
+			return JsonConvert.DeserializeObject<string[]>(m_rawdata);
 		}
 
 		public string [] GetDataBaseList(string machine, Parameters parameter)
@@ -111,7 +110,7 @@ namespace CitadelQueryProxy
 
 			m_rawdata = RequestData(m_url);
 
-			return JavaScriptConvert.DeserializeObject<string[]>(m_rawdata);
+			return JsonConvert.DeserializeObject<string[]>(m_rawdata);
 		}
 
 		public string[] GetTraceList(Parameters parameter)
@@ -122,7 +121,7 @@ namespace CitadelQueryProxy
 
 			m_rawdata = RequestData(m_url);
 
-			return JavaScriptConvert.DeserializeObject<string[]>(m_rawdata);
+			return JsonConvert.DeserializeObject<string[]>(m_rawdata);
 		}
 
 		public TraceInfo GetTraceInfo(string computer, string process, string variable, Parameters parameter)
@@ -133,7 +132,7 @@ namespace CitadelQueryProxy
 
 			m_rawdata = RequestData(m_url);
 
-			return JavaScriptConvert.DeserializeObject<TraceInfo>(m_rawdata);
+			return JsonConvert.DeserializeObject<TraceInfo>(m_rawdata);
 		}
 
 		public Trace GetTrace(string computer, string process, string variable, Parameters parameter)
@@ -144,7 +143,7 @@ namespace CitadelQueryProxy
 
 			m_rawdata = RequestData(m_url);
 
-			return JavaScriptConvert.DeserializeObject<Trace>(m_rawdata);
+			return JsonConvert.DeserializeObject<Trace>(m_rawdata);
 		}
 
 		public RawTrace GetRawTrace(string computer, string process, string variable, Parameters parameter)
@@ -161,7 +160,7 @@ namespace CitadelQueryProxy
 
 			m_rawdata = RequestData(m_url);
 
-			return JavaScriptConvert.DeserializeObject<RawTrace>(m_rawdata);
+			return JsonConvert.DeserializeObject<RawTrace>(m_rawdata);
 		}
 
 		public AlarmInfo[] GetAlarms(string computer, string process, string variable, Parameters parameter)
@@ -181,7 +180,7 @@ namespace CitadelQueryProxy
 
 			m_rawdata = RequestData(m_url);
 
-			return JavaScriptConvert.DeserializeObject<AlarmInfo[]>(m_rawdata);
+			return JsonConvert.DeserializeObject<AlarmInfo[]>(m_rawdata);
 		}
 	}
 
