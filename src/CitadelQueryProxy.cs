@@ -61,13 +61,13 @@ namespace CitadelQueryProxy
 
         private string RequestData(string url)
         {
-            var req = WebRequest.Create(url) as HttpWebRequest;
+            var req = WebRequest.Create(url);
 
             string responseText;
 
 			try
 			{
-				using (var response = req.GetResponse() as HttpWebResponse)
+				using (var response = req.GetResponse())
 				{
 					responseText = new StreamReader(response.GetResponseStream()).ReadToEnd();
 				}
@@ -80,7 +80,7 @@ namespace CitadelQueryProxy
 				if (ex.Response != null)
 				{
 					using (ex.Response)
-						throw new Exception(new StreamReader((ex.Response as HttpWebResponse).GetResponseStream()).ReadToEnd(), ex);
+						throw new Exception(new StreamReader(ex.Response.GetResponseStream()).ReadToEnd(), ex);
 				}
 				else
 					throw;
